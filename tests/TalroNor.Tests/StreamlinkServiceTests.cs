@@ -55,6 +55,19 @@ public class StreamlinkServiceTests : IDisposable
         Assert.False(_service.IsPlaying("xqc"));
     }
 
+    [Fact]
+    public async Task Play_StartsStreamlinkWhileTheSameChannelPlaysInEmbeddedVlc()
+    {
+        _service.PlayEmbeddedVlc("talro", 4242, null, TestHelpers.StubPath("vlc"), "best", "https://stream.kick.com/talro.m3u8", "");
+        Assert.True(await TestHelpers.WaitUntilAsync(() => LoggedLines().Length == 1));
+
+        var (ok, _) = _service.Play("talro", TestHelpers.StubPath("streamlink"), "/opt/vlc", "best", "");
+
+        Assert.True(ok);
+        Assert.True(await TestHelpers.WaitUntilAsync(() => LoggedLines().Length == 2));
+        Assert.Equal("--player /opt/vlc https://kick.com/talro best", LoggedLines()[1]);
+    }
+
     public void Dispose()
     {
         _service.StopAll();
