@@ -18,6 +18,7 @@ public class PusherChatService : IAsyncDisposable
     private ClientWebSocket? _socket;
     private CancellationTokenSource? _cts;
     private Task? _readTask;
+    private readonly SemaphoreSlim _connectLock = new(1, 1);
 
     public event EventHandler<ChatMessageEventArgs>? MessageReceived;
     public event EventHandler<bool>? ConnectionStateChanged;
@@ -29,30 +30,52 @@ public class PusherChatService : IAsyncDisposable
 
     public async Task ConnectAsync(long chatroomId)
     {
-        await DisconnectAsync();
-
-        var socket = new ClientWebSocket();
-        var cts = new CancellationTokenSource();
+        // Aynı anda tek bağlanma/kopma: yalnızca son ConnectAsync'in soketi açık kalsın
+        await _connectLock.WaitAsync();
         try
         {
-            await socket.ConnectAsync(_url, cts.Token);
-            await SendAsync(socket, new { @event = "pusher:subscribe", data = new { auth = "", channel = $"chatrooms.{chatroomId}.v2" } }, cts.Token);
-        }
-        catch (Exception ex)
-        {
-            LoggingService.Instance.Error($"Sohbet bağlantısı kurulamadı (oda {chatroomId}).", ex);
-            socket.Dispose();
-            cts.Dispose();
-            ConnectionStateChanged?.Invoke(this, false);
-            return;
-        }
+            await CloseAsync();
 
-        _socket = socket;
-        _cts = cts;
-        _readTask = Task.Run(() => ReadLoopAsync(socket, cts.Token));
+            var socket = new ClientWebSocket();
+            var cts = new CancellationTokenSource();
+            try
+            {
+                await socket.ConnectAsync(_url, cts.Token);
+                await SendAsync(socket, new { @event = "pusher:subscribe", data = new { auth = "", channel = $"chatrooms.{chatroomId}.v2" } }, cts.Token);
+            }
+            catch (Exception ex)
+            {
+                LoggingService.Instance.Error($"Sohbet bağlantısı kurulamadı (oda {chatroomId}).", ex);
+                socket.Dispose();
+                cts.Dispose();
+                ConnectionStateChanged?.Invoke(this, false);
+                return;
+            }
+
+            _socket = socket;
+            _cts = cts;
+            _readTask = Task.Run(() => ReadLoopAsync(socket, cts.Token));
+        }
+        finally
+        {
+            _connectLock.Release();
+        }
     }
 
     public async Task DisconnectAsync()
+    {
+        await _connectLock.WaitAsync();
+        try
+        {
+            await CloseAsync();
+        }
+        finally
+        {
+            _connectLock.Release();
+        }
+    }
+
+    private async Task CloseAsync()
     {
         var socket = _socket;
         var cts = _cts;

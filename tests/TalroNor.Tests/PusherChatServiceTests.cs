@@ -49,5 +49,30 @@ public class PusherChatServiceTests : IDisposable
         Assert.Equal([false], states);
     }
 
+    [Fact]
+    public async Task OverlappingConnects_KeepOneSocket_AndDisconnectLeavesNone()
+    {
+        await using var chat = new PusherChatService(_stub.ChatUrl);
+        var states = new ConcurrentQueue<bool>();
+        var messages = new ConcurrentQueue<ChatMessageEventArgs>();
+        chat.ConnectionStateChanged += (_, connected) => states.Enqueue(connected);
+        chat.MessageReceived += (_, m) => messages.Enqueue(m);
+
+        await Task.WhenAll(chat.ConnectAsync(9001), chat.ConnectAsync(9001));
+        Assert.True(await TestHelpers.WaitUntilAsync(() => states.LastOrDefault()));
+        await Task.Delay(300);
+
+        await _stub.PostChatMessageAsync(9001, "talro", "tek", null);
+        Assert.True(await TestHelpers.WaitUntilAsync(() => !messages.IsEmpty));
+        await Task.Delay(300);
+        Assert.Single(messages);
+
+        await chat.DisconnectAsync();
+        await Task.Delay(300);
+        await _stub.PostChatMessageAsync(9001, "talro", "kapalı", null);
+        await Task.Delay(300);
+        Assert.Single(messages);
+    }
+
     public void Dispose() => _stub.Dispose();
 }
