@@ -55,7 +55,7 @@ namespace KickStreamHub.Views
             _notifications.Show();
 
             // Start after UI loaded
-            Loaded += (_, _) => { _viewModel.Start(); };
+            Loaded += (_, _) => { _viewModel.Start(); MainWindow_StateChanged(this, EventArgs.Empty); };
             StateChanged += MainWindow_StateChanged;
             Closing += MainWindow_Closing;
 

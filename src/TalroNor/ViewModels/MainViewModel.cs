@@ -1128,7 +1128,7 @@ public partial class MainViewModel : ObservableObject
 
         foreach ((string channel, ChannelStatus st) in results)
         {
-            if (!st.FetchSucceeded) continue;
+            if (!st.FetchSucceeded || !Config.Favorites.Contains(channel, StringComparer.OrdinalIgnoreCase)) continue;
 
             var wasLive = _statusCache.TryGetValue(channel, out var prev) && prev.IsLive;
             if (st.IsLive && !wasLive && !_notifiedLive.Contains(channel))
