@@ -129,9 +129,7 @@ namespace KickStreamHub.Views
                         return;
                     }
                     var statusForStream = _viewModel.GetStatus(channelName);
-                    var playResult = _viewModel.Streamlink.PlayEmbeddedVlc(channelName, handle, streamlinkPath, vlcPath, _viewModel.Config.StreamQuality, statusForStream?.PlaybackUrl, _viewModel.Config.ExtraStreamlinkArgs);
-                    bool playSuccess = playResult.Item1;
-                    string msg = playResult.Item2;
+                    var (playSuccess, msg) = _viewModel.Streamlink.PlayEmbeddedVlc(channelName, handle, streamlinkPath, vlcPath, _viewModel.Config.StreamQuality, statusForStream?.PlaybackUrl, _viewModel.Config.ExtraStreamlinkArgs);
                     _viewModel.StatusMessage = msg;
                     if (!playSuccess)
                     {
